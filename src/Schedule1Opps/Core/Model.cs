@@ -193,6 +193,59 @@ namespace Schedule1Opps.Core
     }
 
     /// <summary>
+    /// What the game says about one customer or officer. Relationship and Addiction run 0..1,
+    /// RawRelationship is the game's own 0..5 scale, and Day is when the profile was last seen.
+    /// </summary>
+    public sealed class CustomerProfile
+    {
+        public string Id = "";
+        public string Name = "";
+        public string Drug = "";
+        public int Standards;
+        public float Affinity;
+        public float Addiction;
+        public float Relationship;
+        public float RawRelationship;
+        public float WeeklySpend;
+        public int OrdersPerWeek;
+        public int CompletedDeliveries;
+        public int Day;
+        public bool IsPolice;
+
+        public CustomerProfile Copy() => (CustomerProfile)MemberwiseClone();
+    }
+
+    /// <summary>One kind of wrong; repeats of the same kind add to its Severity and Count.</summary>
+    public sealed class Grudge
+    {
+        public GrudgeKind Kind;
+        public float Severity;
+        public int Day;
+        public int Count;
+        public string Note = "";
+
+        public Grudge Copy() => (Grudge)MemberwiseClone();
+    }
+
+    public sealed class Scar
+    {
+        public ScarKind Kind;
+        public int Day;
+
+        public Scar Copy() => (Scar)MemberwiseClone();
+    }
+
+    /// <summary>A dated line of what the customer remembers; milestones mark turning points.</summary>
+    public sealed class MemoryEntry
+    {
+        public int Day;
+        public string Text = "";
+        public bool Milestone;
+
+        public MemoryEntry Copy() => (MemoryEntry)MemberwiseClone();
+    }
+
+    /// <summary>
     /// GameState.FindPact matches a CustomerRecord's PactId against Id here.
     /// </summary>
     public sealed class Pact
