@@ -23,7 +23,7 @@ namespace Schedule1Opps.Core
         public float GougeSeverity = 25f;
         public float NeglectSeverity = 20f;
         /// <summary>A cancelled deal, before the weekly-spend factor of 0.7 to 1.7.</summary>
-        public float StiffedSeverity = 25f;
+        public float StiffedSeverity = 30f;
         /// <summary>Quantity match below this is short weight.</summary>
         public float ShortchangeTolerance = 0.9f;
         /// <summary>Severity of a 100% shortfall; smaller ones scale down.</summary>
