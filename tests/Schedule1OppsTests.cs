@@ -35,6 +35,26 @@ public class Schedule1OppsTests
 
     static List<EngineEventKind> Kinds(OppsEngine engine) => engine.DrainEvents().Select(e => e.Kind).ToList();
 
+    /// <summary>Two opps born on day 1, who join in a blood pact on day 3.</summary>
+    static Pact PactOfTwo(OppsEngine engine)
+    {
+        StiffedOpp(engine, "ray", 1);
+        StiffedOpp(engine, "kim", 1);
+        engine.TickDay(2, Cash, false);
+        engine.TickDay(3, Cash, false);
+        return Assert.Single(engine.State.Pacts);
+    }
+
+    /// <summary>An opp born on day 1 whose demand opens on day 3.</summary>
+    static (OppsEngine, CustomerRecord, Encounter) DemandOnDay3()
+    {
+        OppsEngine engine = NewEngine();
+        CustomerRecord ray = StiffedOpp(engine, "ray", 1);
+        engine.TickDay(2, Cash);
+        engine.TickDay(3, Cash);
+        return (engine, ray, engine.PendingEncounter);
+    }
+
     // ----- O1 Save and load -----
 
     [Fact]
@@ -213,5 +233,580 @@ public class Schedule1OppsTests
         string fallback = Text.Epithet(record, rng, used);
         Assert.EndsWith(" of Cust", fallback);
         Assert.Contains(fallback, used);
+    }
+
+    // ----- O2 Customers and relationship drops -----
+
+    [Fact]
+    public void RelationshipDropsGrowIntoAnOpp()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveCustomer(Customer("ray"), 1);
+        CustomerRecord ray = engine.State.Find("ray");
+        Assert.Empty(engine.Watching());
+
+        engine.ObserveCustomer(Customer("ray", 0.5f), 5);
+        Assert.Equal(22f, GrudgeOf(ray, GrudgeKind.Neglected).Severity, 3);
+        Assert.Same(ray, Assert.Single(engine.Watching()));
+        engine.ObserveDeal(new DealObservation { CustomerId = "ray" }, 6);
+        engine.ObserveCustomer(Customer("ray", 0.3f), 7);
+        Assert.Equal(25f, GrudgeOf(ray, GrudgeKind.Gouged).Severity);
+        Assert.Equal(new[] { EngineEventKind.GoodDeal }, Kinds(engine));
+
+        engine.ObserveCustomer(Customer("ray", 0.1f), 8);
+        Assert.Equal(1, ray.Rank);
+        Assert.Equal(OppStatus.Active, ray.Status);
+        Assert.NotEqual("", ray.Epithet);
+        Assert.Equal(VendettaKind.Undercut, ray.Vendetta);
+        EngineEvent born = Assert.Single(engine.DrainEvents());
+        Assert.Equal(EngineEventKind.OppBorn, born.Kind);
+        Assert.Contains("\"" + ray.Epithet + "\"", born.Text);
+        Assert.Same(ray, Assert.Single(engine.Opps()));
+        Assert.Empty(engine.Watching());
+    }
+
+    [Fact]
+    public void OnlyUnexplainedDropsAreCharged()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveCustomer(Customer("ray"), 1);
+        CustomerRecord ray = engine.State.Find("ray");
+        engine.ObserveCustomer(Customer("ray", 0.59f), 2);
+        engine.ObserveCustomer(Customer("ray", 0.4f), 3, true);
+        Assert.Empty(ray.Grudges);
+        engine.ObserveCustomer(Customer("ray", 0.3f), 4);
+        engine.ObserveCustomer(Customer("ray", 0.2f), 4);
+        Assert.Equal(1, GrudgeOf(ray, GrudgeKind.Neglected).Count);
+        Assert.Equal(0.2f, ray.Profile.Relationship);
+
+        engine.ObserveCustomer(new CustomerProfile { Id = "cop", IsPolice = true, Relationship = 7f }, 4);
+        Assert.Equal(Archetype.Badge, engine.State.Find("cop").Archetype);
+        Assert.Equal("Unnamed customer", engine.State.Find("cop").Name);
+        Assert.Equal(1f, engine.State.Find("cop").Profile.Relationship);
+        engine.ObserveCustomer(new CustomerProfile { Name = "No id" }, 4);
+        Assert.Equal(2, engine.State.Records.Count);
+    }
+
+    // ----- O3 Deals -----
+
+    [Fact]
+    public void DealsChargeEachKindOfWrong()
+    {
+        OppsEngine engine = NewEngine();
+        foreach (string id in new[] { "short", "cut", "gouge", "stiff", "both" }) engine.ObserveCustomer(Customer(id), 1);
+        engine.ObserveDeal(new DealObservation { CustomerId = "short", QuantityMatch = 0.8f }, 2);
+        engine.ObserveDeal(new DealObservation { CustomerId = "cut", RequiredQuality = 3, LowestQuality = 1, Drug = "Cocaine" }, 2);
+        engine.ObserveDeal(new DealObservation { CustomerId = "gouge", RelationshipDrop = 0.1f }, 2);
+        engine.ObserveDeal(new DealObservation { CustomerId = "stiff", Cancelled = true, QuantityMatch = 0.1f }, 2);
+        engine.ObserveDeal(new DealObservation { CustomerId = "both", QuantityMatch = 0.5f, LowestQuality = 1, RelationshipDrop = 0.5f }, 2);
+
+        Grudge shortGrudge = Assert.Single(engine.State.Find("short").Grudges);
+        Assert.Equal(GrudgeKind.Shortchanged, shortGrudge.Kind);
+        Assert.Equal(14.4f, shortGrudge.Severity, 3);
+        Assert.Equal("20% short", shortGrudge.Note);
+        Grudge cut = Assert.Single(engine.State.Find("cut").Grudges);
+        Assert.Equal(GrudgeKind.CutProduct, cut.Kind);
+        Assert.Equal(33f, cut.Severity, 3);
+        Assert.Equal("coke", cut.Note);
+        Assert.Equal(25f, GrudgeOf(engine.State.Find("gouge"), GrudgeKind.Gouged).Severity);
+        Grudge stiff = Assert.Single(engine.State.Find("stiff").Grudges);
+        Assert.Equal(GrudgeKind.Stiffed, stiff.Kind);
+        Assert.Equal(29f, stiff.Severity, 3);
+        Assert.Equal(new[] { GrudgeKind.Shortchanged, GrudgeKind.CutProduct }, engine.State.Find("both").Grudges.Select(g => g.Kind));
+        Assert.Equal(5, engine.State.Stats.DealsSeen);
+    }
+
+    [Fact]
+    public void CleanDealsRelieveAndAreNoticed()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveCustomer(Customer("ray"), 1);
+        CustomerRecord ray = engine.State.Find("ray");
+        engine.ObserveDeal(new DealObservation { CustomerId = "ray", QuantityMatch = 0.8f }, 2);
+        engine.DrainEvents();
+
+        engine.ObserveDeal(new DealObservation { CustomerId = "ray" }, 3);
+        Assert.Equal(4.4f, ray.GrudgeScore(engine.Balance), 3);
+        Assert.True(ray.Hinted);
+        engine.ObserveDeal(new DealObservation { CustomerId = "ray" }, 4);
+        Assert.Empty(ray.Grudges);
+        Assert.False(ray.Hinted);
+        engine.ObserveDeal(new DealObservation { CustomerId = "ray" }, 5);
+        Assert.Equal(new[] { true, true, false }, engine.DrainEvents().Select(e => e.Toast));
+        Assert.Equal(5, ray.LastCleanDealDay);
+    }
+
+    [Fact]
+    public void DealsOutsideThePlayersHandsChangeNothing()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveCustomer(Customer("ray"), 1);
+        engine.ObserveDeal(new DealObservation { CustomerId = "ray", Cancelled = true, HandoverByPlayer = false }, 2);
+        engine.ObserveDeal(new DealObservation { CustomerId = "nobody", Cancelled = true }, 2);
+        engine.ObserveDeal(null, 2);
+
+        Assert.Empty(engine.State.Find("ray").Grudges);
+        Assert.Equal(0, engine.State.Stats.DealsSeen);
+        EngineEvent warning = Assert.Single(engine.DrainEvents());
+        Assert.Equal(EngineEventKind.Warning, warning.Kind);
+        Assert.False(warning.Toast);
+    }
+
+    // ----- O4 Robbery -----
+
+    [Fact]
+    public void RobberyTakesCashAndLeavesAGrudge()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveCustomer(Customer("ray"), 1);
+        CustomerRecord ray = engine.State.Find("ray");
+
+        ResolutionResult robbed = engine.ObserveRobbery(new RobberyObservation { Day = 2, CustomerId = "ray", AmountTaken = 500f, CashOnHand = 300f });
+        Assert.True(robbed.Accepted);
+        Assert.Equal(300f, robbed.Effects.Single(e => e.Kind == EffectKind.Cash).Amount);
+        Assert.Equal(-0.25f, robbed.Effects.Single(e => e.Kind == EffectKind.Relationship).Amount);
+        Grudge grudge = GrudgeOf(ray, GrudgeKind.Robbed);
+        Assert.Equal(40f, grudge.Severity, 3);
+        Assert.Equal("$300 — all of it", grudge.Note);
+        Assert.Equal(0.35f, ray.Profile.Relationship, 4);
+        Assert.Equal("Robbed Cust ray at gunpoint for $300.", robbed.LogLine);
+        Assert.Contains(EngineEventKind.Robbery, Kinds(engine));
+
+        engine.ObserveRobbery(new RobberyObservation { Day = 3, CustomerId = "ray", AmountTaken = 100f, CashOnHand = 400f });
+        Assert.Equal(1, ray.Rank);
+        Assert.Equal(0, ray.Robberies);
+        engine.ObserveRobbery(new RobberyObservation { Day = 4, CustomerId = "ray", AmountTaken = 10f, CashOnHand = 400f });
+        engine.ObserveRobbery(new RobberyObservation { Day = 5, CustomerId = "ray", AmountTaken = 10f, CashOnHand = 400f });
+        Assert.Equal(2, ray.Rank);
+        Assert.Equal(4, engine.State.Stats.Robberies);
+    }
+
+    [Fact]
+    public void RobberyLimitsAndStrangers()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveCustomer(Customer("ray"), 1);
+        engine.ObserveRobbery(new RobberyObservation { Day = 2, CustomerId = "ray", AmountTaken = 50f, CashOnHand = 300f });
+
+        ResolutionResult again = engine.ObserveRobbery(new RobberyObservation { Day = 2, CustomerId = "ray", AmountTaken = 50f, CashOnHand = 300f });
+        Assert.False(again.Accepted);
+        Assert.Equal("Cust ray has already been robbed today.", again.Narrative);
+        Assert.True(engine.ObserveRobbery(new RobberyObservation { Day = 2, CustomerId = "ray", AmountTaken = 50f, CashOnHand = 300f, OncePerDay = false }).Accepted);
+        Assert.False(engine.ObserveRobbery(new RobberyObservation { Day = 3, CustomerId = "ray", AmountTaken = 50f, CashOnHand = 0f }).Accepted);
+        Assert.False(engine.ObserveRobbery(new RobberyObservation { Day = 3, CustomerId = "ray", AmountTaken = 0.001f, CashOnHand = 300f }).Accepted);
+
+        ResolutionResult stranger = engine.ObserveRobbery(new RobberyObservation { Day = 2, CustomerId = "who", AmountTaken = 20f, CashOnHand = 20f });
+        Assert.True(stranger.Accepted);
+        Assert.Equal("Robbed a stranger at gunpoint for $20.", stranger.LogLine);
+        Assert.Null(engine.State.Find("who"));
+        Assert.Equal(3, engine.State.Stats.Robberies);
+        Assert.Equal(18f, engine.State.NotorietyOffset);
+    }
+
+    // ----- O6 Death and return -----
+
+    [Fact]
+    public void DeadOppsComeBackOnTheirDay()
+    {
+        OppsEngine engine = NewEngine();
+        CustomerRecord ray = StiffedOpp(engine, "ray", 1);
+        engine.ObserveDeath("ray", 2, 3);
+        engine.ObserveDeath("ray", 2, 3);
+
+        Assert.Equal(OppStatus.Dead, ray.Status);
+        Assert.Equal(2, ray.Rank);
+        Assert.Equal(1, ray.TimesKilled);
+        Assert.True(ray.HasScar(ScarKind.Scarred));
+        Assert.Equal("Dead — returns Day 5", engine.StatusLabel(ray));
+        engine.TickDay(3, Cash);
+        engine.TickDay(4, Cash);
+        Assert.Null(engine.PendingEncounter);
+        engine.DrainEvents();
+
+        engine.TickDay(5, Cash);
+        Assert.Equal(OppStatus.Active, ray.Status);
+        Assert.Equal(1, ray.Returns);
+        Assert.Equal(new[] { EngineEventKind.Returned, EngineEventKind.EncounterReady }, Kinds(engine));
+        Assert.Equal(EncounterKind.ReturnFromDeath, engine.PendingEncounter.Kind);
+        Assert.False(ray.AwaitingReturnEncounter);
+    }
+
+    [Fact]
+    public void KillingAWatcherMakesAnOpp()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveCustomer(Customer("kim"), 1);
+        engine.ObserveDeath("kim", 2, 99);
+        CustomerRecord kim = engine.State.Find("kim");
+
+        Assert.Equal(2, kim.Rank);
+        Assert.True(kim.HasScar(ScarKind.Deathmarked));
+        Assert.Equal(VendettaKind.Obsession, kim.Vendetta);
+        Assert.NotEqual("", kim.Epithet);
+        Assert.Equal(32, kim.ReturnDay);
+        Assert.Contains(EngineEventKind.OppBorn, Kinds(engine));
+        engine.ObserveDeath("nobody", 2, 3);
+        Assert.Equal(1, engine.State.Stats.Kills);
+    }
+
+    // ----- O7 Police -----
+
+    [Fact]
+    public void OfficersAreBribedOrDefied()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveOfficer(new OfficerObservation { Kind = OfficerIncident.Assaulted, OfficerId = "cop", Name = "Officer Dunn", Day = 1 });
+        CustomerRecord cop = engine.ObserveOfficer(new OfficerObservation { Kind = OfficerIncident.Assaulted, OfficerId = "cop", Day = 2 });
+        Assert.True(cop.IsPolice);
+        Assert.Equal(Archetype.Badge, cop.Archetype);
+        Assert.Equal("Officer Dunn", cop.Name);
+        Assert.Equal(1, cop.Rank);
+        Assert.Null(engine.NextPoliceVisit(3));
+        Assert.Same(cop, engine.NextPoliceVisit(4));
+        Assert.Null(engine.NextVisit(4));
+
+        float bribe = engine.BribeFor(cop);
+        Assert.Equal(Guard.RoundMoney(450f + engine.Notoriety * 5f), bribe);
+        Assert.Equal(bribe, engine.TributeFor(cop));
+        ResolutionResult short_ = engine.PayBribe("cop", bribe, 4, bribe - 1f);
+        Assert.False(short_.Accepted);
+        Assert.Empty(short_.Effects);
+        Assert.False(engine.PayBribe("nobody", bribe, 4, Cash).Accepted);
+
+        ResolutionResult paid = engine.PayBribe("cop", bribe, 4, Cash);
+        Assert.Equal(-bribe, paid.Effects.Single(e => e.Kind == EffectKind.Cash).Amount);
+        Assert.Equal(OppStatus.Pacified, cop.Status);
+        Assert.Equal(8, cop.NextMoveDay);
+        Assert.Equal(1, engine.State.Stats.BribesPaid);
+        Assert.Null(engine.NextPoliceVisit(8));
+
+        engine.RefuseBribe("cop", 5);
+        Assert.Equal(OppStatus.Active, cop.Status);
+        Assert.Equal(1, cop.Rank);
+        engine.RefuseBribe("cop", 6);
+        Assert.Equal(2, cop.Rank);
+        Assert.Equal(0, cop.Defiance);
+        Assert.Same(cop, engine.NextPoliceVisit(7));
+    }
+
+    [Fact]
+    public void OfficerIncidentsEachLeaveTheirGrudge()
+    {
+        OppsEngine engine = NewEngine();
+        engine.ObserveCustomer(Customer("dunn"), 1);
+        CustomerRecord killed = engine.ObserveOfficer(new OfficerObservation { Kind = OfficerIncident.Killed, OfficerId = "dunn", Day = 1 });
+        CustomerRecord taken = engine.ObserveOfficer(new OfficerObservation { Kind = OfficerIncident.BribeTaken, OfficerId = "lowe", Day = -3, Amount = 200f });
+        CustomerRecord refused = engine.ObserveOfficer(new OfficerObservation { Kind = OfficerIncident.BribeRefused, OfficerId = "park", Day = 1 });
+
+        Assert.True(killed.IsPolice);
+        Assert.Equal(1, killed.TimesKilled);
+        Assert.Equal(1, killed.Rank);
+        Assert.Equal("An officer", taken.Name);
+        Assert.Equal(0, taken.CreatedDay);
+        Assert.Equal(8f, GrudgeOf(taken, GrudgeKind.Bribed).Severity);
+        Assert.Equal(200f, taken.TotalPaid);
+        Assert.Equal(0, taken.Defiance);
+        Assert.Equal(20f, GrudgeOf(refused, GrudgeKind.DefiedOfficer).Severity);
+        Assert.Equal(1, refused.Defiance);
+        Assert.Null(engine.ObserveOfficer(new OfficerObservation()));
+    }
+
+    // ----- O8 The day tick -----
+
+    [Fact]
+    public void UnansweredDemandExpiresAsIgnored()
+    {
+        (OppsEngine engine, CustomerRecord ray, Encounter demand) = DemandOnDay3();
+        Assert.Equal(EncounterKind.Demand, demand.Kind);
+        Assert.Equal("ray", demand.RecordId);
+        Assert.Equal(new[] { "Pay $" + engine.TributeFor(ray), "Refuse", "Threaten", "Offer a truce", "Let it rot" }, demand.Options.Select(o => o.Label));
+        Assert.Contains(EngineEventKind.EncounterReady, Kinds(engine));
+        engine.TickDay(4, Cash);
+        engine.TickDay(5, Cash);
+        Assert.Empty(engine.DrainAutoResults());
+
+        engine.TickDay(6, Cash);
+        ResolutionResult auto = Assert.Single(engine.DrainAutoResults());
+        Assert.Equal("Ignored", auto.Title);
+        Assert.True(demand.Resolved);
+        Assert.Equal(ResolutionKind.Ignore, demand.Chosen);
+        Assert.Equal(12.96f, GrudgeOf(ray, GrudgeKind.Humiliated).Severity, 3);
+        Assert.Empty(engine.DrainAutoResults());
+        Assert.Contains(EngineEventKind.Resolved, Kinds(engine));
+        Assert.Empty(engine.DrainEvents());
+    }
+
+    [Fact]
+    public void TicksDecayGrudgesAndRunTimers()
+    {
+        (OppsEngine engine, CustomerRecord ray, _) = DemandOnDay3();
+        float score = ray.GrudgeScore(engine.Balance);
+        engine.TickDay(3, Cash);
+        engine.TickDay(2, Cash);
+        Assert.Equal(score, ray.GrudgeScore(engine.Balance));
+        engine.Resolve(ResolutionKind.PayTribute, 3, Cash);
+        Assert.Equal("Pacified until Day 6", engine.StatusLabel(ray));
+
+        engine.TickDay(4, Cash);
+        Assert.Equal(score - 35f - 1.2f, ray.GrudgeScore(engine.Balance), 3);
+        engine.TickDay(6, Cash);
+        Assert.Equal(OppStatus.Pacified, ray.Status);
+        engine.DrainEvents();
+        engine.TickDay(7, Cash);
+        Assert.Equal(OppStatus.Active, ray.Status);
+        Assert.Equal(EngineEventKind.Warning, engine.DrainEvents()[0].Kind);
+
+        for (int day = 8; day < 40; day++) engine.TickDay(day, Cash, false);
+        Assert.Empty(ray.Grudges);
+        Assert.Equal("Dormant", engine.StatusLabel(ray));
+    }
+
+    [Fact]
+    public void TwoOppsJoinInABloodPact()
+    {
+        OppsEngine engine = NewEngine();
+        Pact pact = PactOfTwo(engine);
+        CustomerRecord ray = engine.State.Find("ray");
+        CustomerRecord kim = engine.State.Find("kim");
+        Assert.Equal(new[] { "kim", "ray" }, pact.Members.OrderBy(m => m));
+        Assert.Equal(pact.Id, ray.PactId);
+        Assert.Equal(pact.Id, kim.PactId);
+        Assert.Contains(EngineEventKind.PactFormed, Kinds(engine));
+        Assert.Contains("blood pact ×1.5", engine.TributeFactors(ray));
+
+        engine.TickDay(4, Cash);
+        Assert.Equal(EncounterKind.BloodPact, engine.PendingEncounter.Kind);
+        ResolutionResult refused = engine.Resolve(ResolutionKind.Refuse, 4, Cash);
+        Assert.Equal(2, refused.Effects.Count(e => e.Text == "refused"));
+        Assert.NotNull(GrudgeOf(ray, GrudgeKind.Humiliated));
+        Assert.NotNull(GrudgeOf(kim, GrudgeKind.Humiliated));
+        Assert.Equal(1, engine.State.Stats.PactsFormed);
+    }
+
+    // ----- O9 Visits on demand -----
+
+    [Fact]
+    public void VisitsOpenOnlyWhenDue()
+    {
+        OppsEngine engine = NewEngine();
+        CustomerRecord ray = StiffedOpp(engine, "ray", 1);
+        StiffedOpp(engine, "fond", 1, 0.9f);
+        engine.ObserveCustomer(Customer("kim"), 1);
+        engine.TickDay(3, Cash, false);
+        Assert.Null(engine.PendingEncounter);
+        Assert.Null(engine.NextVisit(2));
+        Assert.Same(ray, engine.NextVisit(3));
+        Assert.Null(engine.BeginEncounter("fond", 3, Cash));
+        Assert.Null(engine.BeginEncounter("ray", 2, Cash));
+
+        Assert.True(engine.PostponeVisit("ray", 3, 2));
+        Assert.False(engine.PostponeVisit("kim", 3, 2));
+        Assert.Null(engine.NextVisit(4));
+        Encounter visit = engine.BeginEncounter("ray", 5, Cash);
+        Assert.Same(visit, engine.PendingEncounter);
+        Assert.True(visit.Options[0].Enabled);
+        Assert.Null(engine.NextVisit(5));
+        Assert.Null(engine.BeginEncounter("ray", 5, Cash));
+    }
+
+    // ----- O10 Answering an encounter -----
+
+    [Fact]
+    public void PayingSettlesWhenTheCashIsThere()
+    {
+        (OppsEngine engine, CustomerRecord ray, Encounter demand) = DemandOnDay3();
+        float tribute = demand.Options[0].Cost;
+        ResolutionResult broke = engine.Resolve(ResolutionKind.PayTribute, 3, tribute - 1f);
+        Assert.False(broke.Accepted);
+        Assert.Equal("Not enough cash", broke.Title);
+        Assert.Same(demand, engine.PendingEncounter);
+
+        ResolutionResult paid = engine.Resolve(ResolutionKind.PayTribute, 3, Cash);
+        Assert.True(paid.Accepted);
+        Assert.Equal(new[] { EffectKind.Cash, EffectKind.Relationship, EffectKind.Notify }, paid.Effects.Select(e => e.Kind));
+        Assert.Equal(-tribute, paid.Effects[0].Amount);
+        Assert.Equal(OppStatus.Pacified, ray.Status);
+        Assert.Equal(tribute, ray.TotalPaid);
+        Assert.Null(engine.PendingEncounter);
+        ResolutionResult nothing = engine.Resolve(ResolutionKind.Refuse, 3, Cash);
+        Assert.False(nothing.Accepted);
+        Assert.Equal("Nothing waiting", nothing.Title);
+    }
+
+    [Fact]
+    public void RefusingOrIgnoringDrawsTheVendetta()
+    {
+        (OppsEngine engine, CustomerRecord ray, _) = DemandOnDay3();
+        Assert.Equal(VendettaKind.Sabotage, ray.Vendetta);
+        ResolutionResult refused = engine.Resolve(ResolutionKind.Refuse, 3, 10000f);
+        Assert.Equal(-60f, refused.Effects.Single(e => e.Text == "sabotage").Amount, 3);
+        Assert.Equal(9.72f, GrudgeOf(ray, GrudgeKind.Humiliated).Severity, 3);
+        Assert.Equal(5, ray.NextMoveDay);
+        Assert.Equal(1, ray.Defiance);
+
+        engine.TickDay(5, Cash);
+        ResolutionResult ignored = engine.Resolve(ResolutionKind.Ignore, 5, 10000f);
+        Assert.Equal("Ignored", ignored.Title);
+        Assert.Equal(-81f, ignored.Effects.Single(e => e.Text == "sabotage").Amount, 3);
+        Assert.Equal(6, ray.NextMoveDay);
+        Assert.Equal(2, ray.Defiance);
+    }
+
+    [Fact]
+    public void ThreatsCowOrBackfire()
+    {
+        (OppsEngine engine, CustomerRecord ray, _) = DemandOnDay3();
+        ResolutionResult won = engine.Resolve(ResolutionKind.Threaten, 3, Cash);
+        Assert.Equal("Threatened", won.Title);
+        Assert.Equal(OppStatus.Cowed, ray.Status);
+        Assert.Equal("Cowed until Day 7", engine.StatusLabel(ray));
+        Assert.Equal(0.63f, engine.ThreatChance(ray), 3);
+        engine.TickDay(8, Cash);
+        Assert.Equal(OppStatus.Active, ray.Status);
+
+        ResolutionResult lost = engine.Resolve(ResolutionKind.Threaten, 8, Cash);
+        Assert.Equal(1, ray.FailedThreats);
+        Assert.Equal(22f, GrudgeOf(ray, GrudgeKind.Humiliated).Severity);
+        Assert.Equal(-0.1f, lost.Effects.Single(e => e.Kind == EffectKind.Relationship).Amount);
+        Assert.Equal(1, engine.State.Stats.ThreatsWon);
+        Assert.Equal(1, engine.State.Stats.ThreatsLost);
+    }
+
+    [Fact]
+    public void ATruceTurnsTheOppUntilItIsBetrayed()
+    {
+        (OppsEngine engine, CustomerRecord ray, _) = DemandOnDay3();
+        Assert.True(engine.CanTurn(ray));
+        ResolutionResult truce = engine.Resolve(ResolutionKind.Turn, 3, Cash);
+        Assert.Equal("Truce", truce.Title);
+        Assert.Equal(OppStatus.Turned, ray.Status);
+        Assert.Empty(ray.Grudges);
+        Assert.Contains(EngineEventKind.Turned, Kinds(engine));
+        Assert.Equal("Contact", engine.StatusLabel(ray));
+
+        engine.ObserveDeal(new DealObservation { CustomerId = "ray", Cancelled = true }, 4);
+        Assert.Equal(OppStatus.Active, ray.Status);
+        Assert.Equal(2, ray.Rank);
+        Assert.True(ray.HasScar(ScarKind.TwiceBetrayed));
+        Assert.Equal(GrudgeKind.Betrayed, Assert.Single(ray.Grudges).Kind);
+        Assert.Equal("Twice Betrayed scar", engine.TruceBlocker(ray));
+    }
+
+    [Fact]
+    public void NoTruceWithoutTheRelationship()
+    {
+        OppsEngine engine = NewEngine();
+        CustomerRecord ray = StiffedOpp(engine, "ray", 1, 0.5f);
+        engine.TickDay(3, Cash);
+        Assert.DoesNotContain(engine.PendingEncounter.Options, o => o.Kind == ResolutionKind.Turn);
+        ResolutionResult truce = engine.Resolve(ResolutionKind.Turn, 3, Cash);
+        Assert.False(truce.Accepted);
+        Assert.Equal("No truce", truce.Title);
+        Assert.NotNull(engine.PendingEncounter);
+        Assert.Equal("relationship below 55%", engine.TruceBlocker(ray));
+    }
+
+    // ----- O11 Gift and cutting loose -----
+
+    [Fact]
+    public void AGenerousGiftBuysAnOppOff()
+    {
+        (OppsEngine engine, CustomerRecord ray, Encounter demand) = DemandOnDay3();
+        float tribute = engine.TributeFor(ray);
+        Assert.Equal("Too small", engine.SendGift("ray", 40f, 3, Cash).Title);
+        Assert.Equal("Not enough cash", engine.SendGift("ray", 400f, 3, 100f).Title);
+        Assert.False(engine.SendGift("nobody", 400f, 3, Cash).Accepted);
+
+        ResolutionResult gift = engine.SendGift("ray", tribute * 1.5f, 3, Cash);
+        Assert.Equal("Bought off", gift.Title);
+        Assert.Equal(OppStatus.Pacified, ray.Status);
+        Assert.True(demand.Resolved);
+        Assert.Equal(new[] { EffectKind.Relationship, EffectKind.Cash, EffectKind.Notify }, gift.Effects.Select(e => e.Kind));
+        Assert.Equal(1, engine.State.Stats.Gifts);
+    }
+
+    [Fact]
+    public void CuttingLooseEscalatesThePactPartner()
+    {
+        OppsEngine engine = NewEngine();
+        PactOfTwo(engine);
+        CustomerRecord kim = engine.State.Find("kim");
+        engine.DrainEvents();
+
+        ResolutionResult cut = engine.CutLoose("ray", 4);
+        Assert.Equal(0.1f, cut.Effects.Single(e => e.Kind == EffectKind.SetRelationship).Amount);
+        Assert.Equal(OppStatus.Retired, engine.State.Find("ray").Status);
+        Assert.Empty(engine.State.Pacts);
+        Assert.Equal(2, kim.Rank);
+        Assert.Equal(VendettaKind.Obsession, kim.Vendetta);
+        Assert.Equal(22f, GrudgeOf(kim, GrudgeKind.Betrayed).Severity);
+        Assert.Equal(new[] { EngineEventKind.Escalation, EngineEventKind.Retired }, Kinds(engine));
+        Assert.Equal("Nothing to cut", engine.CutLoose("ray", 4).Title);
+        Assert.Equal("Not a threat", engine.SendGift("ray", 400f, 4, Cash).Title);
+    }
+
+    // ----- O12 Repair of false handover charges -----
+
+    [Fact]
+    public void FalseHandoverChargesAreRepaired()
+    {
+        OppsEngine engine = NewEngine();
+        CustomerRecord ray = StiffedOpp(engine, "ray", 1);
+        engine.ObserveCustomer(Customer("lee"), 1);
+        engine.ObserveDeal(new DealObservation { CustomerId = "lee", QuantityMatch = 0.001f }, 1);
+        engine.ObserveCustomer(Customer("kim"), 1);
+        engine.ObserveDeal(new DealObservation { CustomerId = "kim", QuantityMatch = 0.8f, LowestQuality = 0 }, 1);
+        CustomerRecord lee = engine.State.Find("lee");
+        Assert.Equal("100% short", GrudgeOf(lee, GrudgeKind.Shortchanged).Note);
+        Assert.Equal(1, lee.Rank);
+
+        Assert.Equal(2, engine.RepairFalseHandoverCharges(2, out int demoted));
+        Assert.Equal(2, demoted);
+        Assert.Equal(0, ray.Rank);
+        Assert.Equal(OppStatus.Watching, ray.Status);
+        Assert.Equal("", ray.Epithet);
+        Assert.DoesNotContain(ray.Memory, m => m.Text.Contains("you never showed"));
+        Assert.Equal(0, lee.Rank);
+        Assert.Equal(2, engine.State.Find("kim").Grudges.Count);
+        Assert.Equal(0, engine.RepairFalseHandoverCharges(3, out demoted));
+        Assert.Equal(0, demoted);
+    }
+
+    // ----- O13 Figures for the screens -----
+
+    [Fact]
+    public void FiguresFollowRankScarsAndStanding()
+    {
+        OppsEngine engine = NewEngine();
+        CustomerRecord ray = StiffedOpp(engine, "ray", 1);
+        engine.ObserveCustomer(Customer("kim"), 1);
+        CustomerRecord kim = engine.State.Find("kim");
+        Assert.Equal(Guard.RoundMoney((150f + 40f + engine.Notoriety * 1.5f / 5f) * 1.2f), engine.TributeFor(ray));
+        Assert.Equal(new[] { "Veteran ×1.2" }, engine.TributeFactors(ray));
+        Assert.Equal(0.53f, engine.ThreatChance(ray), 3);
+        Assert.Equal("too soon after they turned", engine.TruceBlocker(ray));
+        Assert.Equal("not an opp", engine.TruceBlocker(kim));
+        Assert.Equal(1.2f, engine.GrudgeDecayFor(ray), 4);
+        Assert.Equal(3, engine.RumorReachFor(ray));
+        Assert.Equal(0.05f, engine.RumorDamageFor(ray, false), 4);
+        Assert.Equal(1f, engine.GiftReliefScale(ray));
+        Assert.Equal(1, engine.RankFloorFor(ray));
+        Assert.Equal(58f, engine.GrudgeScore(ray), 3);
+        Assert.Equal("Rank I — Sore Customer", engine.StatusLabel(ray));
+        Assert.Equal("Watching", engine.StatusLabel(kim));
+        Assert.Equal("Cold", engine.NotorietyLabel());
+
+        foreach (ScarKind kind in new[] { ScarKind.Scarred, ScarKind.BurnMark, ScarKind.Oathbreaker, ScarKind.MissingEar, ScarKind.LooseLips, ScarKind.IronJaw })
+            ray.Scars.Add(new Scar { Kind = kind });
+        Assert.Equal(new[] { "Veteran ×1.2", "Scarred +15%", "Burn Mark +10%", "Oathbreaker +10%" }, engine.TributeFactors(ray));
+        Assert.Equal(0.38f, engine.ThreatChance(ray), 3);
+        Assert.Equal(0f, engine.GrudgeDecayFor(ray));
+        Assert.Equal(4, engine.RumorReachFor(ray));
+        Assert.Equal(0.10125f, engine.RumorDamageFor(ray, true), 4);
+        Assert.Equal(0.5f, engine.GiftReliefScale(ray));
+        Assert.Equal(2, engine.RankFloorFor(ray));
+        engine.TickDay(3, Cash);
+        Assert.True(engine.CanTurn(ray));
+        Assert.Equal("available", engine.TruceBlocker(ray));
     }
 }
