@@ -15,7 +15,7 @@ public class EvriBexTests
     public void LoadedModLogsItsNameAndVersion()
     {
         MelonInfoAttribute info = typeof(EvriBexMod).Assembly.GetCustomAttribute<MelonInfoAttribute>();
-        var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
+        var mod = (MelonMod)Activator.CreateInstance(info.ModType);
         mod.Info = info;
         mod.LoggerInstance = new MelonLogger.Instance(info.Name);
 

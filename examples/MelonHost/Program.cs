@@ -8,7 +8,7 @@ using System.Reflection;
 using MelonLoader;
 
 MelonInfoAttribute info = Assembly.Load("EvriBex").GetCustomAttribute<MelonInfoAttribute>();
-var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
+var mod = (MelonMod)Activator.CreateInstance(info.ModType);
 mod.Info = info;
 mod.LoggerInstance = new MelonLogger.Instance(info.Name);
 mod.OnInitializeMelon();

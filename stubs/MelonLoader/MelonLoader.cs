@@ -14,13 +14,13 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
-            SystemType = type;
+            ModType = type;
             Name = name;
             Version = version;
             Author = author;
         }
 
-        public Type SystemType { get; }
+        public Type ModType { get; }
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
