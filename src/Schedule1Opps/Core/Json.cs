@@ -50,8 +50,8 @@ namespace Schedule1Opps.Core
 
         public int GetInt(string key, int fallback)
         {
-            JsonValue value = Get(key);
-            if (value == null || value.Kind != JsonKind.Number) return fallback;
+            JsonValue value = Get(key, JsonKind.Number);
+            if (value == null) return fallback;
             if (int.TryParse(value.StringValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)) return n;
             // A fraction or exponent is cut toward zero, and numbers past the int range keep the default.
             double d = double.Parse(value.StringValue, CultureInfo.InvariantCulture);
@@ -60,34 +60,32 @@ namespace Schedule1Opps.Core
 
         public float GetFloat(string key, float fallback)
         {
-            JsonValue value = Get(key);
-            return value != null && value.Kind == JsonKind.Number ? float.Parse(value.StringValue, CultureInfo.InvariantCulture) : fallback;
+            JsonValue value = Get(key, JsonKind.Number);
+            return value != null ? float.Parse(value.StringValue, CultureInfo.InvariantCulture) : fallback;
         }
 
-        public bool GetBool(string key, bool fallback)
-        {
-            JsonValue value = Get(key);
-            return value != null && value.Kind == JsonKind.Bool ? value._bool : fallback;
-        }
+        public bool GetBool(string key, bool fallback) => Get(key, JsonKind.Bool)?._bool ?? fallback;
 
-        public string GetString(string key, string fallback)
-        {
-            JsonValue value = Get(key);
-            return value != null && value.Kind == JsonKind.String ? value.StringValue : fallback;
-        }
+        public string GetString(string key, string fallback) => Get(key, JsonKind.String)?.StringValue ?? fallback;
 
         /// <summary>Reads a ulong kept as decimal text in a string, as SaveCodec writes the RNG state.</summary>
         public ulong GetUlong(string key, ulong fallback)
         {
-            JsonValue value = Get(key);
-            if (value == null || value.Kind != JsonKind.String) return fallback;
-            return ulong.TryParse(value.StringValue, NumberStyles.None, CultureInfo.InvariantCulture, out ulong n) ? n : fallback;
+            JsonValue value = Get(key, JsonKind.String);
+            return value != null && ulong.TryParse(value.StringValue, NumberStyles.None, CultureInfo.InvariantCulture, out ulong n) ? n : fallback;
         }
 
         public List<JsonValue> GetArray(string key)
         {
+            JsonValue value = Get(key, JsonKind.Array);
+            return value != null ? new List<JsonValue>(value._items) : new List<JsonValue>();
+        }
+
+        /// <summary>The value under the key when it is of the given kind, else null.</summary>
+        private JsonValue Get(string key, JsonKind kind)
+        {
             JsonValue value = Get(key);
-            return value != null && value.Kind == JsonKind.Array ? new List<JsonValue>(value._items) : new List<JsonValue>();
+            return value != null && value.Kind == kind ? value : null;
         }
 
         internal void Write(StringBuilder sb, bool pretty, int depth)
