@@ -559,6 +559,14 @@ public class Schedule1OppsTests
         for (int day = 8; day < 40; day++) engine.TickDay(day, Cash, false);
         Assert.Empty(ray.Grudges);
         Assert.Equal("Dormant", engine.StatusLabel(ray));
+
+        // Grudges cleared by clean deals, not by decay, leave the opp dormant too, even one whose
+        // Burn Mark stops decay.
+        CustomerRecord kim = StiffedOpp(engine, "kim", 40);
+        kim.Scars.Add(new Scar { Kind = ScarKind.BurnMark });
+        while (kim.Grudges.Count > 0) engine.ObserveDeal(new DealObservation { CustomerId = "kim" }, 40);
+        engine.TickDay(41, Cash, false);
+        Assert.Equal("Dormant", engine.StatusLabel(kim));
     }
 
     [Fact]

@@ -1166,9 +1166,11 @@ namespace Schedule1Opps.Core
             // Each grudge loses the record's daily decay. Betrayed grudges fade at 60% of the
             // rate, and any grudge at 0.5 or below is dropped. With a decay of 2, a Betrayed
             // grudge of 10 falls to 8.8.
-            if (record.Grudges.Count == 0) return;
+            // A grudge-free active opp goes on to the dormancy step below even when relief, not
+            // decay, cleared its grudges, and even when a scar stops its decay.
+            if (record.Grudges.Count == 0 && record.Status != OppStatus.Active) return;
             float decay = GrudgeDecayFor(record);
-            if (decay <= 0f) return;
+            if (decay <= 0f && record.Grudges.Count > 0) return;
             for (int i = record.Grudges.Count - 1; i >= 0; i--)
             {
                 var g = record.Grudges[i];
@@ -1176,7 +1178,7 @@ namespace Schedule1Opps.Core
                 g.Severity -= decay * rate;
                 if (g.Severity <= 0.5f) record.Grudges.RemoveAt(i);
             }
-            // An active opp whose grudges have all faded goes dormant: pacified with no end day,
+            // An active opp whose grudges are all gone goes dormant: pacified with no end day,
             // so AdvanceStatus never lapses it, and not due for 30 days.
             if (record.Rank > 0 && record.Status == OppStatus.Active && record.Grudges.Count == 0)
             {
