@@ -147,7 +147,7 @@ namespace Schedule1Opps.Core
 
                 // A rank with neither grudge nor any history is a false opp:
                 // return it to watching.
-                bool historyStartsRank =
+                bool rankWithoutHistory =
                     r.Rank > 0 && (r.Status == OppStatus.Watching || r.Status == OppStatus.Active) &&
                     r.Grudges.Count == 0 && r.Memory.Count == 0 &&
                     string.IsNullOrEmpty(r.Epithet) && r.Scars.Count == 0 &&
@@ -156,7 +156,7 @@ namespace Schedule1Opps.Core
                 // The check requires zero on every history signal, so any grudge, memory, epithet,
                 // scar, kill, settlement, robbery, defiance or failed threat keeps the rank.
                 // removedEmpty counts these resets so notoriety is recomputed once after the loop.
-                if (historyStartsRank)
+                if (rankWithoutHistory)
                 {
                     r.Rank = 0;
                     r.Status = OppStatus.Watching;
@@ -1358,14 +1358,14 @@ namespace Schedule1Opps.Core
                 ExpiresDay = expiry,
             };
 
-            bool pactWithCash = !string.IsNullOrEmpty(record.PactId) && _state.FindPact(record.PactId) != null;
+            bool livePact = !string.IsNullOrEmpty(record.PactId) && _state.FindPact(record.PactId) != null;
             // Pay is listed but disabled when cash at creation cannot cover it; the cash check is
             // repeated on resolution.
             encounter.Options.Add(new EncounterOption
             {
                 Kind = ResolutionKind.PayTribute,
                 Label = "Pay " + Text.Money(tribute),
-                Hint = Text.OptionHint(ResolutionKind.PayTribute, record, tribute, 0, pactWithCash),
+                Hint = Text.OptionHint(ResolutionKind.PayTribute, record, tribute, 0, livePact),
                 Cost = tribute,
                 Enabled = playerCash >= tribute,
             });
@@ -1373,14 +1373,14 @@ namespace Schedule1Opps.Core
             {
                 Kind = ResolutionKind.Refuse,
                 Label = "Refuse",
-                Hint = Text.OptionHint(ResolutionKind.Refuse, record, 0, 0, pactWithCash),
+                Hint = Text.OptionHint(ResolutionKind.Refuse, record, 0, 0, livePact),
             });
             float threatChance = ThreatChance(record);
             encounter.Options.Add(new EncounterOption
             {
                 Kind = ResolutionKind.Threaten,
                 Label = "Threaten",
-                Hint = Text.OptionHint(ResolutionKind.Threaten, record, 0, threatChance, pactWithCash),
+                Hint = Text.OptionHint(ResolutionKind.Threaten, record, 0, threatChance, livePact),
                 Risk = threatChance,
             });
             // The truce option appears only while TruceAvailable passes at creation, and Resolve
@@ -1391,14 +1391,14 @@ namespace Schedule1Opps.Core
                 {
                     Kind = ResolutionKind.Turn,
                     Label = "Offer a truce",
-                    Hint = Text.OptionHint(ResolutionKind.Turn, record, 0, 0, pactWithCash),
+                    Hint = Text.OptionHint(ResolutionKind.Turn, record, 0, 0, livePact),
                 });
             }
             encounter.Options.Add(new EncounterOption
             {
                 Kind = ResolutionKind.Ignore,
                 Label = "Let it rot",
-                Hint = Text.OptionHint(ResolutionKind.Ignore, record, 0, 0, pactWithCash),
+                Hint = Text.OptionHint(ResolutionKind.Ignore, record, 0, 0, livePact),
             });
 
             _state.Encounters.Add(encounter);
@@ -1595,7 +1595,7 @@ namespace Schedule1Opps.Core
             // after the refusal narrative below.
             var line = result.Narrative;
             // This variant stops after the first rank-up.
-            MaybeRankUpFromDefianceBool(record, day);
+            MaybeRankUpOnceFromDefiance(record, day);
             AddHeat(ignored ? 5 : 3);
             // Obsession overrides the one- or two-day wait with the next day.
             if (record.Vendetta == VendettaKind.Obsession) record.NextMoveDay = day + 1;
@@ -1793,8 +1793,8 @@ namespace Schedule1Opps.Core
             if (severity <= 0.1f) return;
             // These kinds are direct wrongs done to a customer; they change meaning when the
             // customer is pacified or turned.
-            bool opposingMove = kind == GrudgeKind.Shortchanged || kind == GrudgeKind.CutProduct || kind == GrudgeKind.Gouged || kind == GrudgeKind.Stiffed || kind == GrudgeKind.Neglected || kind == GrudgeKind.Robbed;
-            if (opposingMove && record.Status == OppStatus.Pacified && record.Rank > 0)
+            bool directWrong = kind == GrudgeKind.Shortchanged || kind == GrudgeKind.CutProduct || kind == GrudgeKind.Gouged || kind == GrudgeKind.Stiffed || kind == GrudgeKind.Neglected || kind == GrudgeKind.Robbed;
+            if (directWrong && record.Status == OppStatus.Pacified && record.Rank > 0)
             {
                 // Paying him and then stiffing him again is not a renewal of
                 // the old customer relationship; it is a direct betrayal.
@@ -1811,7 +1811,7 @@ namespace Schedule1Opps.Core
                 record.AddMemory(day, "Day " + day + " — you paid me off, then did it again.", true, _balance);
                 _events.Add(new EngineEvent { Kind = EngineEventKind.Escalation, RecordId = record.Id, Text = record.Name + " kept the money and the grudge. Rank " + Text.Roman(record.Rank) + " — " + Archetypes.RankTitle(record.Rank) + ".", Toast = true });
             }
-            else if (opposingMove && record.Status == OppStatus.Turned)
+            else if (directWrong && record.Status == OppStatus.Turned)
             {
                 // A turned record betrayed gets +35, Twice Betrayed (which blocks any later
                 // truce), a rank and an Obsession vendetta.
@@ -1893,9 +1893,9 @@ namespace Schedule1Opps.Core
                         // Every Stiffed grudge is removed. Shortchanged grudges go only when the
                         // note is exactly "100% short", the note ObserveDeal writes when the
                         // shortfall rounds to 100%.
-                        bool exactStiff = grudge.Kind == GrudgeKind.Stiffed;
-                        bool charge = grudge.Kind == GrudgeKind.Shortchanged && grudge.Note == "100% short";
-                        if (exactStiff || charge)
+                        bool stiffed = grudge.Kind == GrudgeKind.Stiffed;
+                        bool fullShortfall = grudge.Kind == GrudgeKind.Shortchanged && grudge.Note == "100% short";
+                        if (stiffed || fullShortfall)
                         {
                             r.Grudges.RemoveAt(g);
                             removed++;
@@ -1906,17 +1906,16 @@ namespace Schedule1Opps.Core
                 {
                     // Matching memory lines are removed too, so the record's history no longer
                     // mentions the charge.
-                    int oldMemoryCount = r.Memory.RemoveAll(m => m != null && IsFalseHandoverMemory(m.Text));
-                    if (oldMemoryCount > 0) removedMemory = true;
+                    if (r.Memory.RemoveAll(m => m != null && IsFalseHandoverMemory(m.Text)) > 0) removedMemory = true;
                 }
                 int after = r.Grudges != null ? r.Grudges.Count : 0;
-                float severity = r.GrudgeScore(_balance);
+                float score = r.GrudgeScore(_balance);
                 bool removedCharge = after < before;
                 bool active = r.Rank > 0 && r.Status != OppStatus.Dead && r.Status != OppStatus.Turned && r.Status != OppStatus.Retired;
                 // Only opps in play that lost a charge and now score under OppThreshold are
                 // demoted. Their encounters close, any pact dissolves without escalating the
                 // partner, and the record is reset to a watcher without an epithet.
-                if (removedCharge && active && severity < _balance.OppThreshold)
+                if (removedCharge && active && score < _balance.OppThreshold)
                 {
                     CloseEncounters(r.Id, "The handover charge was wrong.");
                     DissolvePact(r, day, "false handover charge");
@@ -1930,13 +1929,13 @@ namespace Schedule1Opps.Core
                     r.ReturnDay = -1;
                     r.AwaitingReturnEncounter = false;
                     // Hinted stays on while any grudge remains.
-                    r.Hinted = severity > 0f;
+                    r.Hinted = score > 0f;
                     r.AddMemory(day, "Day " + day.ToString(CultureInfo.InvariantCulture) + " — the handover charge was wrong. They let it go.", false, _balance);
                     demoted++;
                 }
                 else if (removedCharge)
                 {
-                    r.Hinted = r.Rank > 0 || severity > 0f;
+                    r.Hinted = r.Rank > 0 || score > 0f;
                 }
             }
             if (removed > 0 || demoted > 0 || removedMemory)
@@ -2010,7 +2009,7 @@ namespace Schedule1Opps.Core
             return true;
         }
 
-        private bool MaybeRankUpFromDefianceBool(CustomerRecord record, int day)
+        private bool MaybeRankUpOnceFromDefiance(CustomerRecord record, int day)
         {
             // Same thresholds as MaybeRankUpFromDefiance, but it returns after the first rank-up
             // and reports whether one happened.
@@ -2217,12 +2216,12 @@ namespace Schedule1Opps.Core
             if (amount < _balance.MinGift) { result.Accepted = false; result.Title = "Too small"; result.Narrative = "Nobody changes their mind for less than " + Text.Money(_balance.MinGift) + "."; return result; }
             if (amount > playerCash) { result.Accepted = false; result.Title = "Not enough cash"; result.Narrative = "You have " + Text.Money(playerCash) + " on you."; return result; }
 
-            float relief = GiftReliefScale(record);
+            float reliefScale = GiftReliefScale(record);
             // Relief scales with the gift's size against the tribute, never against less than
             // $120. A $150 gift to an opp asking $300 relieves 0.5 × GiftSeverityPerTribute,
             // halved for Oathbreaker.
-            float severity = amount / Math.Max(120f, TributeFor(record)) * _balance.GiftSeverityPerTribute * relief;
-            Relief(record, severity);
+            float reliefAmount = amount / Math.Max(120f, TributeFor(record)) * _balance.GiftSeverityPerTribute * reliefScale;
+            Relief(record, reliefAmount);
 
             // An active opp whose score falls below 8 after the gift is bought off: pacified for
             // PacifiedDays, with its open demand closed.

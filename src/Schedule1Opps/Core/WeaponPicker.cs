@@ -73,34 +73,34 @@ namespace Schedule1Opps.Core
             // order.
             bucket.Sort(Compare);
 
-            int lowerBound = 0;
-            int upperBound = bucket.Count;
-            // With three or more weapons the rank picks a window, and upperBound is its width, not
-            // its end. With eight weapons the window is indices 0–3 at rank two or below, 2–5 at
-            // rank three and 3–7 above that. Smaller buckets use every entry.
+            int windowStart = 0;
+            int windowSize = bucket.Count;
+            // With three or more weapons the rank picks a window of windowSize entries from
+            // windowStart. With eight weapons the window is indices 0–3 at rank two or below, 2–5
+            // at rank three and 3–7 above that. Smaller buckets use every entry.
             if (bucket.Count >= 3)
             {
                 if (rank <= 2)
                 {
-                    lowerBound = 0;
-                    upperBound = Math.Max(2, bucket.Count / 2);
+                    windowStart = 0;
+                    windowSize = Math.Max(2, bucket.Count / 2);
                 }
                 else if (rank == 3)
                 {
-                    lowerBound = bucket.Count / 4;
-                    upperBound = Math.Max(2, bucket.Count / 2);
+                    windowStart = bucket.Count / 4;
+                    windowSize = Math.Max(2, bucket.Count / 2);
                 }
                 else
                 {
-                    lowerBound = Math.Max(0, bucket.Count / 2 - 1);
-                    upperBound = bucket.Count - lowerBound;
+                    windowStart = Math.Max(0, bucket.Count / 2 - 1);
+                    windowSize = bucket.Count - windowStart;
                 }
             }
 
             // Because rank and type are part of the hash input, the weapon is picked again when a
             // rival ranks up and stays fixed while its rank holds.
             uint spread = Hash(seed + "|" + rank.ToString() + "|" + (useRanged ? "r" : "m"));
-            return bucket[lowerBound + (int)(spread % (uint)upperBound)];
+            return bucket[windowStart + (int)(spread % (uint)windowSize)];
         }
 
         private static int Compare(WeaponChoice a, WeaponChoice b)
