@@ -19,7 +19,7 @@ public sealed class StackRules
 
     public int StackPerLevel = 2;
 
-    public int MaxStack = StackRules.HardMaxStack;
+    public int MaxStack = HardMaxStack;
 
     /// <summary>
     /// MaxStack is clamped to at least the clamped BaseStack, so the cap never falls below the
@@ -27,9 +27,9 @@ public sealed class StackRules
     /// </summary>
     public StackRules Sanitize() => new StackRules
     {
-        BaseStack = Clamp(BaseStack, 1, StackRules.HardMaxStack),
+        BaseStack = Clamp(BaseStack, 1, HardMaxStack),
         StackPerLevel = Clamp(StackPerLevel, 0, 1000),
-        MaxStack = Clamp(MaxStack, Clamp(BaseStack, 1, StackRules.HardMaxStack), StackRules.HardMaxStack),
+        MaxStack = Clamp(MaxStack, Clamp(BaseStack, 1, HardMaxStack), HardMaxStack),
     };
 
     public int TargetFor(bool sprayPaint, int original, int level)
@@ -43,7 +43,7 @@ public sealed class StackRules
     {
         var sane = Sanitize();
         if (level < 1) level = 1;
-        else if (level > StackRules.MaxLevel) level = StackRules.MaxLevel;
+        else if (level > MaxLevel) level = MaxLevel;
 
         // Example with defaults (10, 2, cap 9999): level 1 gives 10, and level 5 gives 18. The
         // multiply is done in long.
@@ -58,7 +58,7 @@ public sealed class StackRules
     public static int LevelFromRankIndex(int rankIndex)
     {
         if (rankIndex < 0) rankIndex = 0;
-        if (rankIndex >= StackRules.MaxLevel) return StackRules.MaxLevel;
+        if (rankIndex >= MaxLevel) return MaxLevel;
         // Index 0 maps to level 1.
         return rankIndex + 1;
     }
@@ -72,15 +72,15 @@ public sealed class StackRules
         // Example: rankIndex 1, tier 2 and tiersPerRank 5 give level 7, kept within 1..MaxLevel.
         long raw = (long)rankIndex * tiersPerRank + tier;
         if (raw < 1) return 1;
-        if (raw > StackRules.MaxLevel) return StackRules.MaxLevel;
+        if (raw > MaxLevel) return MaxLevel;
         return (int)raw;
     }
 
     // Matches spray paint by its id, with the display name as a fallback.
     public static bool IsSprayPaint(string id, string name)
     {
-        if (NormalizeKey(id) == StackRules.SprayPaintId) return true;
-        return NormalizeKey(name) == StackRules.SprayPaintId;
+        if (NormalizeKey(id) == SprayPaintId) return true;
+        return NormalizeKey(name) == SprayPaintId;
     }
 
     public static string NormalizeKey(string value)

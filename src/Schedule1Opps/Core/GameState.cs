@@ -31,7 +31,7 @@ namespace Schedule1Opps.Core
         /// <summary>Random number state, persisted with the save.</summary>
         public ulong RngState;
 
-        public int Schema = 1;
+        public int Schema = SaveCodec.CurrentSchema;
 
         /// <summary>
         /// If two records share an id, only the earlier one is ever returned.

@@ -1996,7 +1996,7 @@ namespace Schedule1Opps.Core
             var dominant = record.DominantGrudge();
             // The vendetta comes from the archetype and the largest grudge's kind, or from no kind
             // when there is no grudge.
-            record.Vendetta = Archetypes.VendettaFor(record.Archetype, dominant == null ? (GrudgeKind?)null : dominant.Kind);
+            record.Vendetta = Archetypes.VendettaFor(record.Archetype, dominant?.Kind);
             // A new opp is first due two days after birth.
             record.NextMoveDay = day + 2;
             record.Hinted = true;
@@ -2389,11 +2389,11 @@ namespace Schedule1Opps.Core
         public GameState Export(string saveSlot)
         {
             // Writes the RNG position back so a reload resumes the same sequence. A null slot
-            // keeps the current one, the schema is stamped 1, and the live state object itself is
-            // returned.
+            // keeps the current one, the schema is stamped with CurrentSchema, and the live state
+            // object itself is returned.
             _state.RngState = _rng.State;
             _state.SaveSlot = saveSlot ?? _state.SaveSlot;
-            _state.Schema = 1;
+            _state.Schema = SaveCodec.CurrentSchema;
             return _state;
         }
     }

@@ -466,9 +466,9 @@ namespace Schedule1Opps.Core
             // Keep status consistent with rank: unranked records only watch, ranked ones are at least active.
             if (record.Rank == 0) record.Status = OppStatus.Watching;
             // This runs after every other field is read, so it overrides the saved status. For
-            // example, rank 2 with a zero-valued status loads as Active, while rank 0 with status
+            // example, rank 2 with status Watching loads as Active, while rank 0 with status
             // 4 loads as Watching.
-            if (record.Rank > 0 && record.Status == 0) record.Status = OppStatus.Active;
+            if (record.Rank > 0 && record.Status == OppStatus.Watching) record.Status = OppStatus.Active;
             return record;
         }
 

@@ -27,7 +27,7 @@ namespace Schedule1Opps.Core
             // Rounds to whole dollars with Math.Round's default round-half-to-even rule and
             // formats with the invariant culture, so no locale separators appear: 12.5 becomes
             // "$12", 13.5 becomes "$14" and 1234.4 becomes "$1234".
-            return "$" + Math.Round((double)amount, 0).ToString("0", CultureInfo.InvariantCulture);
+            return "$" + Math.Round(amount, 0).ToString("0", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
